@@ -168,47 +168,49 @@ namespace LinkShell.Windows.Tests
             File.WriteAllText(Path.Combine(local, name + ".up"), "uploaded");
             string remoteFile = Path.Combine(SshHome, name + ".down");
             File.WriteAllText(remoteFile, "downloaded");
-            using (var bench = Start(Server()))
+            try
             {
-                var tab = Open(bench, "loopback", Credential(SshPassword));
-                Click(bench, "文件管理");
-                var panel = All(tab).OfType<FilePanel>().Single();
-                var localList = Find<ListView>(panel, "本地文件");
-                var remoteList = Find<ListView>(panel, "远程文件");
-                Until(() => !panel.Busy && remoteList.Items.Count > 0, "the remote listing");
-                Assert.Equal(SshHome, Find<TextBox>(panel, "远程目录").Text);
-                var path = Find<TextBox>(panel, "本地目录");
-                path.Text = local;
-                Key(path, Keys.Return);
-                Pick(localList, name + ".up");
-                Click(panel, "上传到远程");
-                Until(() => !panel.Busy && remoteList.Items.Cast<ListViewItem>().Any(i => i.Text == name + ".up"), "the upload");
-                Assert.Equal("uploaded", File.ReadAllText(Path.Combine(SshHome, name + ".up")));
-                File.WriteAllText(Path.Combine(local, name + ".up"), "changed");
-                var seen = new List<string>();
-                using (Answer(Box("LinkShell", "OK", seen)))
+                using (var bench = Start(Server()))
                 {
+                    var tab = Open(bench, "loopback", Credential(SshPassword));
+                    Click(bench, "文件管理");
+                    var panel = All(tab).OfType<FilePanel>().Single();
+                    var localList = Find<ListView>(panel, "本地文件");
+                    var remoteList = Find<ListView>(panel, "远程文件");
+                    Until(() => !panel.Busy && remoteList.Items.Count > 0, "the remote listing");
+                    Assert.Equal(SshHome, Find<TextBox>(panel, "远程目录").Text);
+                    var path = Find<TextBox>(panel, "本地目录");
+                    path.Text = local;
+                    Key(path, Keys.Return);
                     Pick(localList, name + ".up");
                     Click(panel, "上传到远程");
-                    Until(() => !panel.Busy && seen.Count == 1, "the refusal to overwrite");
-                }
-                Assert.Equal("uploaded", File.ReadAllText(Path.Combine(SshHome, name + ".up")));
-                Pick(remoteList, name + ".down");
-                Click(panel, "下载到本地");
-                Until(() => !panel.Busy && localList.Items.Cast<ListViewItem>().Any(i => i.Text == name + ".down"), "the download");
-                Assert.Equal("downloaded", File.ReadAllText(Path.Combine(local, name + ".down")));
-                File.WriteAllText(remoteFile, "changed");
-                using (Answer(Box("LinkShell", "OK", seen)))
-                {
+                    Until(() => !panel.Busy && remoteList.Items.Cast<ListViewItem>().Any(i => i.Text == name + ".up"), "the upload");
+                    Assert.Equal("uploaded", File.ReadAllText(Path.Combine(SshHome, name + ".up")));
+                    File.WriteAllText(Path.Combine(local, name + ".up"), "changed");
+                    var seen = new List<string>();
+                    using (Answer(Box("LinkShell", "OK", seen)))
+                    {
+                        Pick(localList, name + ".up");
+                        Click(panel, "上传到远程");
+                        Until(() => !panel.Busy && seen.Count == 1, "the refusal to overwrite");
+                    }
+                    Assert.Equal("uploaded", File.ReadAllText(Path.Combine(SshHome, name + ".up")));
                     Pick(remoteList, name + ".down");
                     Click(panel, "下载到本地");
-                    Until(() => !panel.Busy && seen.Count == 2, "the refusal to overwrite");
+                    Until(() => !panel.Busy && localList.Items.Cast<ListViewItem>().Any(i => i.Text == name + ".down"), "the download");
+                    Assert.Equal("downloaded", File.ReadAllText(Path.Combine(local, name + ".down")));
+                    File.WriteAllText(remoteFile, "changed");
+                    using (Answer(Box("LinkShell", "OK", seen)))
+                    {
+                        Pick(remoteList, name + ".down");
+                        Click(panel, "下载到本地");
+                        Until(() => !panel.Busy && seen.Count == 2, "the refusal to overwrite");
+                    }
+                    Assert.Equal("downloaded", File.ReadAllText(Path.Combine(local, name + ".down")));
+                    Assert.Equal(new[] { name + ".down", name + ".up" }, Directory.GetFiles(local).Select(Path.GetFileName).OrderBy(n => n));
                 }
-                Assert.Equal("downloaded", File.ReadAllText(Path.Combine(local, name + ".down")));
-                Assert.Equal(new[] { name + ".down", name + ".up" }, Directory.GetFiles(local).Select(Path.GetFileName).OrderBy(n => n));
             }
-            File.Delete(remoteFile);
-            File.Delete(Path.Combine(SshHome, name + ".up"));
+            finally { File.Delete(remoteFile); File.Delete(Path.Combine(SshHome, name + ".up")); }
         });
 
         static void Pick(ListView list, string name)
@@ -218,14 +220,39 @@ namespace LinkShell.Windows.Tests
         }
 
         [Fact]
-        public void ClosingTheWindowStopsEverySession() => Run(() =>
+        public void RunningTransferHoldsBackClosingThenClosingTheWindowStopsEveryTab() => Run(() =>
         {
             Pin(SshFingerprint);
+            string local = Temporary(), name = "linkshell-" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".bin";
+            File.WriteAllBytes(Path.Combine(local, name), new byte[32 << 20]);
             var bench = Start(Server());
-            var tab = Open(bench, "loopback", "连接 loopback", Credential(SshPassword));
-            bench.Close();
-            Assert.True(tab.IsStopped);
-            Assert.True(bench.IsDisposed);
+            try
+            {
+                var tab = Open(bench, "loopback", "连接 loopback", Credential(SshPassword));
+                Click(tab, "展开文件区");
+                var panel = All(tab).OfType<FilePanel>().Single();
+                Until(() => !panel.Busy && Find<ListView>(panel, "远程文件").Items.Count > 0, "the remote listing");
+                var path = Find<TextBox>(panel, "本地目录");
+                path.Text = local;
+                Key(path, Keys.Return);
+                Pick(Find<ListView>(panel, "本地文件"), name);
+                var seen = new List<string>();
+                using (Answer(Box("LinkShell", "OK", seen), Box("LinkShell", "OK", seen)))
+                {
+                    Click(panel, "上传到远程");
+                    Assert.True(tab.TransferBusy);
+                    Command(bench, Keys.Control | Keys.W);
+                    bench.Close();
+                    Until(() => seen.Count == 2, "both refusals");
+                }
+                Assert.False(bench.IsDisposed || tab.IsStopped);
+                Until(() => !tab.TransferBusy, "the upload");
+                bool stoppedBeforeDisposal = false;
+                bench.FormClosed += delegate { stoppedBeforeDisposal = tab.IsStopped && !tab.IsDisposed; };
+                bench.Close();
+                Assert.True(stoppedBeforeDisposal);
+            }
+            finally { File.Delete(Path.Combine(SshHome, name)); }
         });
     }
 }
