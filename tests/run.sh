@@ -45,7 +45,7 @@ Subsystem sftp internal-sftp
 CONFIG
 /usr/sbin/sshd -f "$work/sshd_config"
 
-export XDG_DATA_HOME="$work/data"
+export XDG_DATA_HOME="$work/data" TMPDIR="$work"
 export LINKSHELL_SSH_HOST=127.0.0.1 LINKSHELL_SSH_PORT="$port" LINKSHELL_SSH_USER="$user"
 export LINKSHELL_SSH_PASSWORD="$password" LINKSHELL_SSH_KEY="$work/client_key" LINKSHELL_SSH_HOME="$home"
 export LINKSHELL_SSH_FINGERPRINT=$(ssh-keygen -l -E sha256 -f "$work/host_key.pub" | cut -d' ' -f2)

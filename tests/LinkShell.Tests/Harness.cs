@@ -13,7 +13,7 @@ using Xunit;
 namespace LinkShell.Windows.Tests
 {
     /// <summary>
-    /// Runs a test body on its own STA thread with a fresh local application data folder, pumps
+    /// Runs each test body on the one UI thread with a fresh local application data folder, pumps
     /// the WinForms loop while waiting, and answers the dialogs a job opens as a person would.
     /// </summary>
     static class Harness
