@@ -97,13 +97,14 @@ namespace LinkShell.Windows.Tests
 
         public static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(All(child)));
 
+        static bool Shows(Control control, string label) => (control.Text == label || control.AccessibleName == label) && control.Visible;
+
         /// <summary>The first visible control of that type whose text or accessible name is given.</summary>
-        public static T Find<T>(Control root, string label) where T : Control
-            => All(root).OfType<T>().FirstOrDefault(c => (c.Text == label || c.AccessibleName == label) && c.Visible);
+        public static T Find<T>(Control root, string label) where T : Control => All(root).OfType<T>().FirstOrDefault(c => Shows(c, label));
 
         public static void Click(Control root, string label)
         {
-            var button = All(root).OfType<Button>().FirstOrDefault(c => (c.Text == label || c.AccessibleName == label) && c.Visible && c.Enabled);
+            var button = All(root).OfType<Button>().FirstOrDefault(c => Shows(c, label) && c.Enabled);
             Assert.True(button != null, "no enabled button " + label);
             button.PerformClick();
         }
@@ -151,14 +152,18 @@ namespace LinkShell.Windows.Tests
 
         public static void Press(Form form, string button)
         {
-            var target = All(form).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == button || b.DialogResult.ToString() == button);
+            var target = All(form).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == button);
             Assert.True(target != null, "no button " + button + " in " + form.Text + ": " + string.Join(",", All(form).OfType<Button>().Select(b => b.Text)));
             target.PerformClick();
         }
 
+        /// <summary>A dialog of that type, answered by the given action.</summary>
+        public static Func<Form, Action> Dialog<T>(Action<Form> answer) where T : Form
+            => form => form is T ? () => answer(form) : (Action)null;
+
         /// <summary>The password or passphrase prompt, answered with the given secret.</summary>
         public static Func<Form, Action> Credential(string secret)
-            => form => !(form is CredentialDialog) ? null : (Action)(() => { All(form).OfType<TextBox>().Single().Text = secret; Press(form, "连接"); });
+            => Dialog<CredentialDialog>(form => { All(form).OfType<TextBox>().Single().Text = secret; Press(form, "连接"); });
 
         public static void Fill(Form form, string field, string value)
         {

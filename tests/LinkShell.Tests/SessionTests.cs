@@ -84,7 +84,7 @@ namespace LinkShell.Windows.Tests
                 Open(bench, "loopback", Credential(SshPassword));
                 Until(() => Saved().ReadPassword(profile) == SshPassword, "the password to be saved");
                 var prompted = new List<string>();
-                var second = Open(bench, "loopback", form => form is CredentialDialog ? () => { prompted.Add(form.Text); Press(form, "取消"); } : (Action)null);
+                var second = Open(bench, "loopback", Dialog<CredentialDialog>(form => { prompted.Add(form.Text); Press(form, "取消"); }));
                 Assert.Empty(prompted);
                 Assert.Equal(SessionStatus.Connected, second.Status);
                 var changed = Saved().Profiles.Single();
@@ -102,7 +102,7 @@ namespace LinkShell.Windows.Tests
             using (var bench = Start(profile))
             {
                 var titles = new List<string>();
-                var tab = Open(bench, "keyed", form => form is CredentialDialog ? () => { titles.Add(form.Text); Credential("")(form)(); } : (Action)null);
+                var tab = Open(bench, "keyed", Dialog<CredentialDialog>(form => { titles.Add(form.Text); Credential("")(form)(); }));
                 Assert.Equal(new[] { "SSH 私钥口令" }, titles);
                 Assert.Equal(SessionStatus.Connected, tab.Status);
             }
@@ -173,15 +173,10 @@ namespace LinkShell.Windows.Tests
                 using (var bench = Start(Server()))
                 {
                     var tab = Open(bench, "loopback", Credential(SshPassword));
-                    Click(bench, "文件管理");
-                    var panel = All(tab).OfType<FilePanel>().Single();
+                    var panel = ShowFiles(bench, "文件管理", tab, local);
                     var localList = Find<ListView>(panel, "本地文件");
                     var remoteList = Find<ListView>(panel, "远程文件");
-                    Until(() => !panel.Busy && remoteList.Items.Count > 0, "the remote listing");
                     Assert.Equal(SshHome, Find<TextBox>(panel, "远程目录").Text);
-                    var path = Find<TextBox>(panel, "本地目录");
-                    path.Text = local;
-                    Key(path, Keys.Return);
                     Pick(localList, name + ".up");
                     Click(panel, "上传到远程");
                     Until(() => !panel.Busy && remoteList.Items.Cast<ListViewItem>().Any(i => i.Text == name + ".up"), "the upload");
@@ -213,6 +208,18 @@ namespace LinkShell.Windows.Tests
             finally { File.Delete(remoteFile); File.Delete(Path.Combine(SshHome, name + ".up")); }
         });
 
+        /// <summary>Shows the tab's file panel with the given button, then types the local folder.</summary>
+        static FilePanel ShowFiles(Control root, string button, SessionPanel tab, string local)
+        {
+            Click(root, button);
+            var panel = All(tab).OfType<FilePanel>().Single();
+            Until(() => !panel.Busy && Find<ListView>(panel, "远程文件").Items.Count > 0, "the remote listing");
+            var path = Find<TextBox>(panel, "本地目录");
+            path.Text = local;
+            Key(path, Keys.Return);
+            return panel;
+        }
+
         static void Pick(ListView list, string name)
         {
             Until(() => list.Items.Cast<ListViewItem>().Any(i => i.Text == name), name + " to be listed");
@@ -229,12 +236,7 @@ namespace LinkShell.Windows.Tests
             try
             {
                 var tab = Open(bench, "loopback", "连接 loopback", Credential(SshPassword));
-                Click(tab, "展开文件区");
-                var panel = All(tab).OfType<FilePanel>().Single();
-                Until(() => !panel.Busy && Find<ListView>(panel, "远程文件").Items.Count > 0, "the remote listing");
-                var path = Find<TextBox>(panel, "本地目录");
-                path.Text = local;
-                Key(path, Keys.Return);
+                var panel = ShowFiles(tab, "展开文件区", tab, local);
                 Pick(Find<ListView>(panel, "本地文件"), name);
                 var seen = new List<string>();
                 using (Answer(Box("LinkShell", "OK", seen), Box("LinkShell", "OK", seen)))

@@ -32,13 +32,13 @@ namespace LinkShell.Windows.Tests
             {
                 Assert.NotNull(Find<Label>(bench, "远程工作台"));
                 var seen = new List<string>();
-                using (Answer(editor => editor is ProfileEditor ? () => { Fill(editor, "名称", ""); Fill(editor, "地址", "example.org"); Fill(editor, "用户", "ops"); Press(editor, "保存"); } : (Action)null,
+                using (Answer(Dialog<ProfileEditor>(editor => { Fill(editor, "名称", ""); Fill(editor, "地址", "example.org"); Fill(editor, "用户", "ops"); Press(editor, "保存"); }),
                               Box("LinkShell", "OK", seen),
-                              editor => editor is ProfileEditor ? () => Press(editor, "取消") : (Action)null))
+                              Dialog<ProfileEditor>(editor => Press(editor, "取消"))))
                     Click(bench, "添加服务器");
                 Assert.Single(seen);
                 Assert.Empty(Saved().Profiles);
-                using (Answer(editor => editor is ProfileEditor ? () => { Fill(editor, "名称", "web"); Fill(editor, "地址", "example.org"); Fill(editor, "用户", "ops"); Fill(editor, "分组", "生产"); Press(editor, "保存"); } : (Action)null))
+                using (Answer(Dialog<ProfileEditor>(editor => { Fill(editor, "名称", "web"); Fill(editor, "地址", "example.org"); Fill(editor, "用户", "ops"); Fill(editor, "分组", "生产"); Press(editor, "保存"); })))
                     Click(bench, "添加服务器");
                 var stored = Saved().Profiles.Single();
                 Assert.Equal(("web", "example.org", 22, "ops", "生产"), (stored.Name, stored.Host, stored.Port, stored.User, stored.Group));
@@ -58,7 +58,7 @@ namespace LinkShell.Windows.Tests
             using (var bench = Start(kept, web))
             {
                 Select(bench, "web");
-                using (Answer(editor => editor is ProfileEditor ? () => { Fill(editor, "用户", "root"); Press(editor, "保存"); } : (Action)null))
+                using (Answer(Dialog<ProfileEditor>(editor => { Fill(editor, "用户", "root"); Press(editor, "保存"); })))
                     Click(bench, "编辑所选服务器");
                 var saved = Saved();
                 Assert.Equal(new[] { kept.Id, web.Id }, saved.Profiles.Select(p => p.Id));
