@@ -335,8 +335,10 @@ internal sealed class ChromeButton : Button
         // Example: with Font.Height 15, a labelled icon adds 21 and a dot adds 14.
         var icon = Icon.HasValue ? Math.Max(Font.Height, 12) + (IconOnly ? 0 : 6) : 0;
         var dot = Dot.HasValue ? Math.Max(6, Font.Height / 2) + 7 : 0;
+        // A label gets the same insets OnPaint leaves before the content and after the text.
+        var insets = IconOnly ? Padding.Horizontal : Math.Max(6, Padding.Left) + Math.Max(5, Padding.Right);
         return new Size(
-            Math.Max(MinimumSize.Width, text.Width + icon + dot + Padding.Horizontal + 2),
+            Math.Max(MinimumSize.Width, text.Width + icon + dot + insets + 2),
             Math.Max(MinimumSize.Height, Math.Max(Font.Height, text.Height) + 10 + Padding.Vertical));
     }
 

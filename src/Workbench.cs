@@ -363,7 +363,7 @@ namespace LinkShell.Windows
                     // filterIndex follows the segment order in BuildSidebar: 0 all, 1 SSH, 2 RDP,
                     // 3 key authentication.
                     bool protocolMatch = filterIndex == 0 || (filterIndex == 1 && p.IsSsh) || (filterIndex == 2 && p.Protocol == "RDP") || (filterIndex == 3 && p.UsesKey);
-                    bool searchMatch = needle.Length == 0 || new[] { p.Name, p.Host, p.User, p.Group }.Any(delegate(string s) { return s.IndexOf(needle, StringComparison.CurrentCultureIgnoreCase) >= 0; });
+                    bool searchMatch = needle.Length == 0 || new[] { p.Name, p.Host, p.User, p.Group }.Any(delegate(string s) { return s != null && s.IndexOf(needle, StringComparison.CurrentCultureIgnoreCase) >= 0; });
                     return protocolMatch && searchMatch;
                 })
                 .OrderBy(delegate(Profile p) { return p.Group; })

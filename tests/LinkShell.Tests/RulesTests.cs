@@ -98,6 +98,16 @@ namespace LinkShell.Windows.Tests
         });
 
         [Fact]
+        public void LabelledButtonAsksForRoomForItsTextBetweenThePaintedInsets() => Run(() =>
+        {
+            using (var button = new ChromeButton { Text = "添加服务器", AutoSize = true })
+            {
+                int text = TextRenderer.MeasureText(button.Text, button.Font, System.Drawing.Size.Empty, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine).Width;
+                Assert.True(button.PreferredSize.Width - 6 - 5 >= text, "preferred width " + button.PreferredSize.Width + " for text " + text);
+            }
+        });
+
+        [Fact]
         public void EditorRefusesAMissingOrPublicKeyFile() => Run(() =>
         {
             string pub = Path.Combine(Temporary(), "id_ed25519.pub");

@@ -111,7 +111,7 @@ namespace LinkShell.Windows.Tests
         public void SearchAndSegmentsNarrowTheListAndClearFiltersRestoresIt() => Run(() =>
         {
             var keyed = new Profile { Name = "keyed", Host = "db.example.org", User = "deploy", KeyPath = "/tmp/id_ed25519", Group = "数据库" };
-            var desktop = new Profile { Name = "desktop", Host = "2001:db8::20", Port = 3389, Protocol = "RDP" };
+            var desktop = new Profile { Name = "desktop", Host = "2001:db8::20", Port = 3389, Protocol = "RDP", User = null, Group = null };
             using (var bench = Start(Ssh("web"), keyed, desktop))
             {
                 Assert.Equal(3, Names(bench).Length);
