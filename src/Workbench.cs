@@ -7,7 +7,7 @@ using System.Linq;
 using System.Windows.Forms;
 namespace LinkShell.Windows
 {
-    // <summary>Primary window: sidebar connections + multiple SSH tabs + contextual details.</summary>
+    // Primary window: sidebar connections + multiple SSH tabs + contextual details.
     sealed class Workbench : Form
     {
         ProfileStore store; // null until the form has been shown
@@ -57,7 +57,7 @@ namespace LinkShell.Windows
             files = Ui.Card("文件管理", "上传、下载文件", Glyph.Folder, false, delegate { if (sessions.Active != null) sessions.Active.ShowFiles(); });
             edit = Ui.Card("编辑配置", "地址、认证和分组", Glyph.Edit, false, delegate { Edit(EditableProfile); });
 
-            // <summary>Primary connect action inside the empty "no sessions" state.</summary>
+            // Primary connect action inside the empty "no sessions" state.
             homeOpen = Ui.Button("连接服务器", delegate { HomeAction(); }, Glyph.Terminal, true);
             editSelected = Ui.Button("编辑", delegate { if (Selected != null) Edit(Selected); }, Glyph.Edit, false);
             editSelected.IconOnly = true;
@@ -161,7 +161,7 @@ namespace LinkShell.Windows
             TableLayoutPanel left = Ui.Column();
             left.BackColor = Ui.Sidebar;
             left.Padding = new Padding(12, 11, 11, 10);
-            // <summary>Brand lockup: logo mark + wordmark.</summary>
+            // Brand lockup: logo mark + wordmark.
             Label title = new Label
             {
                 Text = "LinkShell",
@@ -199,7 +199,7 @@ namespace LinkShell.Windows
             Ui.Top(left, segControl);
             serverCount.Margin = new Padding(3, 0, 3, 5);
             Ui.Top(left, serverCount);
-            // <summary>First-run / filter-empty states replace the bare blank server list.</summary>
+            // First-run / filter-empty states replace the bare blank server list.
             Panel emptyHost = new Panel { Dock = DockStyle.Fill, BackColor = Ui.Sidebar };
             emptyAll = BuildEmptyState(Glyph.Server, "还没有服务器", "添加一台服务器开始连接", "添加服务器", delegate { Edit(null); }, true);
             emptyFiltered = BuildEmptyState(Glyph.Search, "没有匹配的服务器", "换个关键词，或切回「全部」", "清除筛选", delegate { search.Clear(); filterIndex = 0; for (int i = 0; i < items.Length; i++) { items[i].SelectedStyle = i == 0; items[i].Invalidate(); } RefreshProfiles(); }, false);
@@ -212,7 +212,7 @@ namespace LinkShell.Windows
             TableLayoutPanel actions = new TableLayoutPanel { ColumnCount = 2, RowCount = 1, Dock = DockStyle.Fill, Height = 34, Margin = new Padding(0, 7, 0, 0) };
             actions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             actions.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 38));
-            // <summary>Ghost-style "添加服务器" (icon + label, no border) pairs with a square edit button.</summary>
+            // Ghost-style "添加服务器" (icon + label, no border) pairs with a square edit button.
             ChromeButton addServer = Ui.Button("添加服务器", delegate { Edit(null); }, Glyph.Plus, false);
             addServer.AutoSize = false; addServer.Dock = DockStyle.Fill; addServer.Height = 32; addServer.Quiet = true;
             addServer.Padding = new Padding(6, 0, 8, 0); addServer.Margin = new Padding(0, 0, 4, 0);
@@ -293,7 +293,7 @@ namespace LinkShell.Windows
             inspectorState.Margin = new Padding(3, 0, 2, 8);
             inspectorState.Font = Ui.SmallFont;
             Ui.Top(panel, inspectorState);
-            // <summary>Grouped connection/auth details, one card per section, each a rounded table.</summary>
+            // Grouped connection/auth details, one card per section, each a rounded table.
             detailSlot = 0;
             Ui.Top(panel, DetailSection("连接", new[] { "协议", "主机", "端口" }));
             Ui.Top(panel, DetailSection("认证", new[] { "用户", "方式" }));
@@ -394,7 +394,7 @@ namespace LinkShell.Windows
             }
             finally { servers.EndUpdate(); refreshing = false; }
             serverCount.Text = "服务器  ·  " + visible.Length;
-            // <summary>Swap the server list for the right empty-state (none at all vs. none matching the filter).</summary>
+            // Swap the server list for the right empty-state (none at all vs. none matching the filter).
             emptyAll.Visible = store.Profiles.Count == 0;
             emptyFiltered.Visible = store.Profiles.Count > 0 && visible.Length == 0;
             if (emptyFiltered.Visible) emptyFiltered.BringToFront(); else if (emptyAll.Visible) emptyAll.BringToFront();
@@ -421,7 +421,7 @@ namespace LinkShell.Windows
             edit.Enabled = EditableProfile != null;
             homeOpen.Text = Selected == null ? "添加服务器" : (Selected.IsSsh ? "连接 " + Selected.Name : "打开远程桌面");
             homeOpen.Icon = Selected == null ? Glyph.Plus : Glyph.Terminal;
-            // <summary>Keep a drawn icon on the primary action in every state — never text-only.</summary>
+            // Keep a drawn icon on the primary action in every state — never text-only.
             homeOpen.Enabled = store != null;
             // Null only while BuildHome has not yet run.
             if (homeTitle != null)
@@ -454,7 +454,7 @@ namespace LinkShell.Windows
         void ShowConnectMenu(Control anchor)
         {
             if (store == null) return;
-            // <summary>Tab-bar "＋" menu: server groups as submenus after the "add server" entry.</summary>
+            // Tab-bar "＋" menu: server groups as submenus after the "add server" entry.
             foreach (ToolStripItem item in connectMenu.Items.Cast<ToolStripItem>().ToArray()) item.Dispose();
             connectMenu.Items.Add("添加服务器…", null, delegate { Edit(null); });
             foreach (var group in store.Profiles.OrderBy(delegate(Profile p) { return p.Group; }).ThenBy(delegate(Profile p) { return p.Name; }).GroupBy(delegate(Profile p) { return p.Group; }))
@@ -531,7 +531,7 @@ namespace LinkShell.Windows
                 candidate.Validate();
                 if (!candidate.IsSsh)
                 {
-                    // <summary>RDP entries hand graphical access to Windows Remote Desktop.</summary>
+                    // RDP entries hand graphical access to Windows Remote Desktop.
                     ProcessStartInfo info = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "mstsc.exe"), "/v:" + candidate.Endpoint);
                     info.UseShellExecute = false;
                     using (Process.Start(info)) { }
@@ -581,7 +581,7 @@ namespace LinkShell.Windows
             {
                 // The state can change while the call waits for the UI thread, so it is checked
                 // again here.
-                if (exiting || tab.IsStopped) return false; // <summary>A removed or closing tab must not open a trust modal.</summary>
+                if (exiting || tab.IsStopped) return false; // A removed or closing tab must not open a trust modal.
                 // Pins are keyed by the lower-cased endpoint, so endpoints that differ only in
                 // letter case share one pin.
                 string key = endpoint.ToLowerInvariant(), stored;
