@@ -146,12 +146,12 @@ namespace LinkShell.Windows
         public void Add(SessionPanel session)
         {
             var select = new ChromeButton { Text = session.Profile.Name, AccessibleName = "切换至 " + session.Profile.Name, Dock = DockStyle.Fill, Margin = Padding.Empty, Padding = new Padding(10, 0, 2, 0), Quiet = true };
-            var x = new ChromeButton { Text = "关闭", AccessibleName = "关闭 " + session.Profile.Name, Icon = Glyph.Close, IconOnly = true, Dock = DockStyle.Fill, Margin = Padding.Empty, Quiet = true };
+            var closeButton = new ChromeButton { Text = "关闭", AccessibleName = "关闭 " + session.Profile.Name, Icon = Glyph.Close, IconOnly = true, Dock = DockStyle.Fill, Margin = Padding.Empty, Quiet = true };
             // Tab width is the name width plus 74 px, clamped to 126–232. A 100 px name gives 174.
             var chip = new TableLayoutPanel { ColumnCount = 2, RowCount = 1, Margin = new Padding(0, 0, 4, 0), Width = Math.Max(126, Math.Min(232, TextRenderer.MeasureText(session.Profile.Name, Font).Width + 74)), Height = TabHeight, BackColor = Ui.Surface };
-            chip.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); chip.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 28)); chip.Controls.Add(select, 0, 0); chip.Controls.Add(x, 1, 0);
-            var entry = new Tab { Session = session, Control = chip, Title = select, Close = x };
-            select.Click += (_, __) => Select(session); x.Click += (_, __) => close(session);
+            chip.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100)); chip.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 28)); chip.Controls.Add(select, 0, 0); chip.Controls.Add(closeButton, 1, 0);
+            var entry = new Tab { Session = session, Control = chip, Title = select, Close = closeButton };
+            select.Click += (_, __) => Select(session); closeButton.Click += (_, __) => close(session);
             session.StatusChanged += (_, __) => { Style(entry); Changed?.Invoke(); };
             entries.Add(entry); tabs.Controls.Add(chip); content.Controls.Add(session); switchMenu.Visible = true; Select(session);
         }

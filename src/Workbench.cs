@@ -230,7 +230,7 @@ namespace LinkShell.Windows
             TableLayoutPanel col = Ui.Column();
             col.BackColor = Ui.Sidebar;
             col.Padding = new Padding(16, 10, 16, 10);
-            Control mark = brand ? (Control)Chrome.Logo(46) : (Control)new RoundedPanel { Size = new Size(46, 46), Fill = Ui.Surface, Radius = 12 };
+            Control mark = brand ? (Control)Chrome.Logo(46) : new RoundedPanel { Size = new Size(46, 46), Fill = Ui.Surface, Radius = 12 };
             if (!brand) ((RoundedPanel)mark).Controls.Add(new GlyphBox { Dock = DockStyle.Fill, Icon = icon, Tint = Ui.Soft });
             Label head = new Label { Text = title, AutoSize = true, Font = Ui.LabelFont, ForeColor = Ui.Ink, TextAlign = ContentAlignment.MiddleCenter };
             Label info = new Label { Text = detail, AutoSize = false, Width = 176, Height = 32, Font = Ui.SmallFont, ForeColor = Ui.Soft, TextAlign = ContentAlignment.TopCenter };
