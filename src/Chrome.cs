@@ -336,11 +336,15 @@ internal sealed class ChromeButton : Button
         var icon = Icon.HasValue ? Math.Max(Font.Height, 12) + (IconOnly ? 0 : 6) : 0;
         var dot = Dot.HasValue ? Math.Max(6, Font.Height / 2) + 7 : 0;
         // A label gets the same insets OnPaint leaves before the content and after the text.
-        var insets = IconOnly ? Padding.Horizontal : Math.Max(6, Padding.Left) + Math.Max(5, Padding.Right);
+        var insets = IconOnly ? Padding.Horizontal : LeadingInset + TrailingInset;
         return new Size(
             Math.Max(MinimumSize.Width, text.Width + icon + dot + insets + 2),
             Math.Max(MinimumSize.Height, Math.Max(Font.Height, text.Height) + 10 + Padding.Vertical));
     }
+
+    // The room a labelled button leaves before its content and after its text.
+    private int LeadingInset => Math.Max(6, Padding.Left);
+    private int TrailingInset => Math.Max(5, Padding.Right);
 
     protected override void OnMouseEnter(EventArgs e) { base.OnMouseEnter(e); hot = true; Invalidate(); }
     protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); hot = false; down = false; Invalidate(); }
@@ -390,7 +394,7 @@ internal sealed class ChromeButton : Button
         }
 
         var iconSize = Math.Max(Font.Height, 12);
-        var x = IconOnly ? (Width - iconSize) / 2 : Math.Max(6, Padding.Left);
+        var x = IconOnly ? (Width - iconSize) / 2 : LeadingInset;
         if (Dot.HasValue)
         {
             var size = Math.Max(6, iconSize / 2);
@@ -406,7 +410,7 @@ internal sealed class ChromeButton : Button
         if (!IconOnly)
         {
             // The width is at least 1 so narrow buttons still get a valid rectangle.
-            var textBox = new Rectangle(x, 0, Math.Max(1, Width - x - Math.Max(5, Padding.Right)), Height);
+            var textBox = new Rectangle(x, 0, Math.Max(1, Width - x - TrailingInset), Height);
             var flags = TextFormatFlags.EndEllipsis
                 | TextFormatFlags.NoPrefix
                 | TextFormatFlags.SingleLine
